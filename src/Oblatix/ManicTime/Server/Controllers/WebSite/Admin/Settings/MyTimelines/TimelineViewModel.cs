@@ -1,0 +1,32 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines
+{
+    /// <summary>
+    /// One row in the admin timeline list. CanDelete and CanMerge control which actions the row
+    /// offers.
+    /// </summary>
+    public class TimelineViewModel
+    {
+        public string Username { get; set; }
+
+        public string TimelineKey { get; set; }
+
+        public string SchemaName { get; set; }
+
+        public string DisplayName { get; set; }
+
+        public DateTime UpdatedUtcTime { get; set; }
+
+        public int CurrentChangeId { get; set; }
+
+        public string Version { get; set; }
+
+        public string DeviceDisplayName { get; set; }
+
+        public bool CanDelete { get; set; }
+
+        public bool CanMerge { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using Oblatix.ManicTime.Server.Security.UserDatabase;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Roles;
+
+public class RoleModel
+{
+    public string? RoleId { get; set; }
+
+    public string? Name { get; set; }
+
+    public string[]? Users { get; set; }
+
+    public bool? IsDefault { get; set; }
+}
