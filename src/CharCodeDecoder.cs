@@ -21,10 +21,10 @@ static class CharCodeDecoder
         if (input == null)
             return null;
 
-        var arr = new byte[input.Length];
+        var arr = new byte[input.Length / 2];
 
-        for (var i = 0; i < arr.Length; i += 2)
-            arr[i] = CharToByte(input[i]);
+        for (var i = 0; i < arr.Length; i++)
+            arr[i] = (byte)(CharToByte(input[2 * i]) << 4 | CharToByte(input[2 * i + 1]));
 
         return arr;
     }

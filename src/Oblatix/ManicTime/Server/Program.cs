@@ -1,0 +1,78 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.EntityFrameworkCore;
+using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Server;
+
+public class Program
+{
+    public static void Main(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        // The configuration is read when a component is first resolved, so values added after
+        // this point (command line, tests) are seen.
+        IConfiguration configuration = builder.Configuration;
+
+        var containerBuilder = new ContainerBuilder();
+        containerBuilder.RegisterInstance(configuration);
+        containerBuilder.RegisterInstance(LoggerFactory.Create(l => l.AddConfiguration(configuration.GetSection("Logging")).AddConsole()));
+        containerBuilder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
+        containerBuilder.RegisterInstance(TimeProvider.System);
+        containerBuilder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
+        containerBuilder.RegisterType<GlobalAppSettings>().SingleInstance();
+        containerBuilder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        containerBuilder.RegisterType<FileXmlRepository>().SingleInstance();
+        containerBuilder.Register(c => new DbAdminDataContext(new DbContextOptionsBuilder()
+                .UseSqlite("Data Source=" + Path.Combine(c.Resolve<GlobalAppSettings>().DataDir, "server.db")).Options))
+            .AsSelf().As<DbDataContext>().As<IDbDataContext>().InstancePerLifetimeScope();
+        containerBuilder.RegisterModule<ManicTimeAuthenticationModule>();
+        var container = containerBuilder.Build();
+
+        // The framework's services live in a child scope of the program's container.
+        builder.Host.UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(container));
+        builder.Services.AddControllers().AddNewtonsoftJson();
+        builder.Services.AddDataProtectionKeyManagement(container);
+        ManicTimeAuthenticationModule.AddCookieAuthentication(builder.Services);
+        builder.Services.AddApplicationInsightsTelemetry();
+        builder.Services.Configure<AppInsightsSamplingSettings>(configuration.GetSection(nameof(AppInsightsSamplingSettings)));
+
+        var app = builder.Build();
+
+        XmlAesEncryption.SetEncryptionKey(CharCodeDecoder.DecodeString(configuration["DataProtection:Key"]));
+        XmlAesEncryption.SetInitializationVector(CharCodeDecoder.DecodeString(configuration["DataProtection:Vector"]));
+        Directory.CreateDirectory(container.Resolve<GlobalAppSettings>().DataDir);
+        using (var scope = container.BeginLifetimeScope())
+        {
+            scope.Resolve<DbDataContext>().Database.EnsureCreated();
+            ManicTimeAuthenticationModule.CreateAdministratorAsync(scope, configuration).GetAwaiter().GetResult();
+        }
+
+        app.ConfigureAppInsights();
+        app.Use(async (context, next) =>
+        {
+            try
+            {
+                await next(context);
+            }
+            catch (Exception e) when (e is UnauthorizedAccessException or NotFoundException or OperationValidationException && !context.Response.HasStarted)
+            {
+                context.Response.StatusCode = e switch
+                {
+                    UnauthorizedAccessException => StatusCodes.Status403Forbidden,
+                    NotFoundException => StatusCodes.Status404NotFound,
+                    _ => StatusCodes.Status400BadRequest,
+                };
+                await context.Response.WriteAsJsonAsync(new { error = e.Message });
+            }
+        });
+        app.UseAuthentication();
+        app.UseAuthorization();
+        app.MapControllers();
+        app.Run();
+    }
+}
