@@ -45,6 +45,7 @@ public class UserTimeline
 {
     public int Id { get; set; }
     public int UserId { get; set; }
+    public int OwnerId => UserId;
     public string TimelineKey { get; set; } = "";
     public string SchemaName { get; set; } = "";
     public string? DisplayName { get; set; }
