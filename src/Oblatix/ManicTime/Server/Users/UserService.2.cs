@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Server.User;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.HttpContracts.ServerResults;
 using Oblatix.ManicTime.Shared.Users;
+using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
@@ -92,76 +93,6 @@ public partial class UserService
   }
 
   /// <summary>
-  /// Resets <see cref="ServerUser"/> password.
-  /// </summary>
-  /// <param name="manicTimeUser">
-  /// <see cref="ManicTimeUser"/> used to find the matching <see cref="ServerUser"/>.
-  /// </param>
-  /// <param name="cancellationToken">Cancellation token</param>
-  public async Task<ServerUser> ResetPasswordAsync(
-    ManicTimeUser manicTimeUser,
-    CancellationToken cancellationToken)
-  {
-    // The lookup is the same one the hard reset uses. The two resets differ only in the expiry
-    // span handed to SetPasswordAsync; this one uses NormalDaysBeforeExpire.
-    var serverUser = await SetVipTeamAllowForEditAccess(manicTimeUser,cancellationToken);
-    return await SetPasswordAsync(serverUser, NormalDaysBeforeExpire, cancellationToken);
-  }
-
-  /// <summary>
-  /// Hard reset <see cref="ServerUser"/> password.
-  /// </summary>
-  /// <param name="manicTimeUser">
-  /// <see cref="ManicTimeUser"/> used to find the matching <see cref="ServerUser"/>.
-  /// </param>
-  /// <param name="cancellationToken">Cancellation token</param>
-  public async Task<ServerUser> ResetPasswordHardAsync(
-    ManicTimeUser manicTimeUser,
-    CancellationToken cancellationToken)
-  {
-    // The lookup is the same as in ResetPasswordAsync. Only the expiry span differs:
-    // FewerDaysBeforeExpire instead of NormalDaysBeforeExpire.
-    var serverUser = await SetVipTeamAllowForEditAccess(manicTimeUser,cancellationToken);
-    return await SetPasswordAsync(serverUser, FewerDaysBeforeExpire, cancellationToken);
-  }
-
-  /// <summary>
-  /// Changes <see cref="ServerUser"/> email.
-  /// </summary>
-  /// <param name="userId">Id of the <see cref="ServerUser"/> that will have email changed.</param>
-  /// <param name="email">Email that is needed to be set on the  <see cref="ServerUser"/>.</param>
-  /// <param name="cancellationToken">Cancellation token</param>
-  public async Task ChangeUserEmailAsync(
-    int userId,
-    string email,
-    CancellationToken cancellationToken)
-  {
-    await WithDbDataContextAsync(async dbContext => {
-      // FirstAsync throws when no user has this id, so an unknown id fails before any history
-      // record is added.
-      var currentServerUser = await ((IDbDataContext)
-        dbContext).ServerUser.FirstAsync(user => user.Id == userId, cancellationToken);
-
-      // The interpolated OldData is evaluated when this record is built, so it must stay above the
-      // assignment at 143. Moved below it, OldData would hold the new email instead of the
-      // previous one.
-      dbContext.Add(new NewHistoryRecord
-      {
-        Created = DateTime.UtcNow,
-        Source = $"User changed email {userId}",
-        Type = "I",
-        OldData = $"{currentServerUser.Email}",
-        NewData = $"{email}"
-      });
-      currentServerUser.Email = email;
-
-      // One SaveChangesAsync on this context writes the history row and the email change together.
-      // If the save fails, neither is stored.
-      await dbContext.SaveChangesAsync(cancellationToken);
-    });
-  }
-
-  /// <summary>
   /// Removes all expired <see cref="ServerUser"/> password resets.
   /// </summary>
   /// <param name="cancellationToken">Cancellation token</param>
@@ -179,80 +110,6 @@ public partial class UserService
       return dbContext.PasswordReset
         .Where(passwordReset => passwordReset.Created < currentDateTime)
         .DeleteFromQueryAsync(cancellationToken);
-    });
-  }
-
-  /// <summary>
-  /// Set <paramref name="mailError"/> on the <see cref="ServerUser"/>
-  /// with  <paramref name="userId"/> when sending email.
-  /// </summary>
-  /// <param name="userId">Id of the <see cref="ServerUser"/> that will have mail error set.</param>
-  /// <param name="mailError">Mail error that was encountered when sending email.</param>
-  /// <param name="cancellationToken">Cancellation token</param>
-  public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-  {
-    await WithDbDataContextAsync(async dbContext => {
-      // An unknown user id throws here from FirstAsync, before any history record or change is
-      // made.
-      var currentServerUser = await ((IDbDataContext)
-        dbContext).ServerUser.FirstAsync(user => user.Id == userId, cancellationToken);
-
-      dbContext.Add(new NewHistoryRecord
-      {
-        Created = DateTime.UtcNow,
-        Source = $"User changed MailError {userId}",
-        Type = "I",
-        OldData = $"{currentServerUser.MailError}",
-        NewData = $"{mailError}"
-      });
-      currentServerUser.MailError = mailError;
-      // MailErrorDate takes the local DateTimeOffset, which carries its offset, while the history
-      // record uses DateTime.UtcNow. Both identify the same instant, but they are stored in
-      // different forms.
-      currentServerUser.MailErrorDate = DateTimeOffset.Now;
-
-      // The history row, the new MailError and its date are saved in one call. If the save fails,
-      // neither the history row nor the user change is stored.
-      await dbContext.SaveChangesAsync(cancellationToken);
-    });
-  }
-
-  /// <summary>
-  /// Updates the user display name and avatar from active directory
-  /// for currently logged user.
-  /// </summary>
-  /// <param name="user">
-  /// <see cref="ServerUser"/> that will have name change and avatar image change, if required.
-  /// </param>
-  /// <param name="cancellationToken">Cancellation token</param>
-  [SupportedOSPlatform("windows")]
-  async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
-  {
-    await WithDbDataContextAsync(async dbContext => {
-      // ActiveDirectorySettings is read at 210, so it is loaded here with Include in the same
-      // query. FirstAsync throws if no user has this id.
-      var currentUser = await ((IDbDataContext) dbContext)
-        .ServerUser
-        .Include(serverUser => serverUser.ActiveDirectorySettings)
-        .FirstAsync(serverUser => serverUser.Id == user.Id, cancellationToken: cancellationToken);
-
-      // Binds to the user's configured domain with the credentials stored in the user's
-      // ActiveDirectorySettings. System.DirectoryServices.AccountManagement works only on Windows,
-      // which is why the method is marked for that platform.
-      var context = new PrincipalContext(
-        ContextType.Domain,
-        currentUser.ActiveDirectorySettings.Domain,
-        currentUser.ActiveDirectorySettings.Username,
-        currentUser.ActiveDirectorySettings.Password);
-
-      // A UserPrincipal with no properties set acts as an empty query-by-example filter, so the
-      // search matches every user principal in the domain.
-      var searcher = new PrincipalSearcher(new UserPrincipal(context));
-
-      foreach (var result in searcher.FindAll())
-      {
-        var de = result.GetUnderlyingObject() as DirectoryEntry;
-      }
     });
   }
 

@@ -2,16 +2,12 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
-using Oblatix.ManicTime.Shared.Settings.ServerSettings.Security;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -94,8 +90,8 @@ public partial class UserService : IUserService
             throw new ArgumentException("CreateUser arguments are invalid or missing.");
         }
 
-        // Only the SHA-512 hash of the lock secret is stored; email, job title, phone and address
-        // start unset.
+        // Only the protected lock secret is stored (UnlockUserAsync unprotects it); email, job
+        // title, phone and address start unset.
         var serverUser = ServerUser.CreateNew(
             userType: "ManicTime",
             userKey: concreteManicTimeUser.UserKey,
@@ -105,7 +101,7 @@ public partial class UserService : IUserService
             jobTitle: default,
             phoneNumber: default,
             address: default, 
-            lockSecret: concreteManicTimeUser.LockSecret.Sha512(),
+            lockSecret: SecretProtector.Protect(concreteManicTimeUser.LockSecret),
             maxLicenceLevel: LicenceLevel.Full,
             principalName: default);
 

@@ -1,13 +1,7 @@
-using Oblatix.ManicTime.Server.Common;
-using Oblatix.ManicTime.Server.Common.Web;
-using Oblatix.ManicTime.Server.Email;
-using Oblatix.ManicTime.Server.Email.Messages;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Invite;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users

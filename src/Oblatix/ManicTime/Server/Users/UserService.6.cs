@@ -1,8 +1,5 @@
 using System.DirectoryServices.AccountManagement;
 using Oblatix.ManicTime.Server.Auth;
-using Oblatix.ManicTime.Server.Configuration;
-using Oblatix.ManicTime.Server.Data;
-using Oblatix.ManicTime.Shared.Filtering;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Task = System.Threading.Tasks.Task;
@@ -32,22 +29,6 @@ namespace Oblatix.ManicTime.Server.Users
 
                 user = user.SetMailError(mailError);
                 await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-            }
-        }
-
-        public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
-        {
-            using (Profiler.Task("UserService.SetPrimaryTeamAsync"))
-            {
-                var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-                if(user == null)
-                {
-                    return null;
-                }
-
-                user = user.SetPrimaryTeamId(primaryTeamId);
-                user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-                return user;
             }
         }
 

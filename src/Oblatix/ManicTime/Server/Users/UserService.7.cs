@@ -1,14 +1,8 @@
 using Autofac;
-using Oblatix.ManicTime.Server.WebSite.Models.Admin.Users;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Caching;
-using Oblatix.ManicTime.Shared.Caching.Instances;
-using Oblatix.ManicTime.Shared.Dtos.ManicTimeServer;
-using Oblatix.ManicTime.Shared.Exceptions;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Server.WebSite.Auth.Security;
 
 namespace Oblatix.ManicTime.Server.Users;
 

@@ -8,6 +8,8 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Auth;
+using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
@@ -369,36 +371,6 @@ public partial class UserService : IUserService
         return result.User;
     }
 
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-    {
-        // The checks run before the username lookup and the hashing.
-        CheckUsername(manicTimeUser.Username);
-        CheckPassword(manicTimeUser.Password);
-
-        // The availability check is not inside the per-username lock, so two concurrent creates
-        // can race here.
-        var isAvailable = await IsUsernameAvailableAsync(manicTimeUser.Username, cancellationToken);
-        if (!isAvailable)
-            throw new BusinessException("There is another user with the same username.");
-
-        // The email is validated only when it is given and when WebApi.Security is configured.
-        if (manicTimeUser.EmailAddress != null && _globalAppSettings.WebApi.Security != null && !await ValidateEmailAsync(manicTimeUser.EmailAddress, cancellationToken))
-            throw new BusinessException("The email address is not valid. It must be a valid email address that is accessible from this server.");
-
-        var passwordHash = await _passwordHasher.GetHashOfNewPasswordAsync(manicTimeUser.Password, cancellationToken);
-
-        var user = await _userDatabase.CreateUserAsync(manicTimeUser, passwordHash, cancellationToken);
-
-        return user;
-    }
-
-    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        await _userDatabase.UnlockUserAsync(user.UserId, cancellationToken);
-        // The unlock is written first, and the user is then refreshed from its first source.
-        return await UpdateUserFromTheFirstSourceAsync(user, cancellationToken);
-    }
-
     public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
     {
         // Users cannot lock themselves, which prevents locking out the current session.
@@ -425,5 +397,49 @@ public partial class UserService : IUserService
         }, cancellationToken);
         var user = await _userDatabase.GetActiveUserByIdAsync(userId, cancellationToken) ?? throw new ArgumentException();
         return user;
+    }
+
+    /// <summary>The caller's database context; the container sets it.</summary>
+    public DependencyInjectionContainer DependencyInjectionContainer { get; set; } = null!;
+
+    /// <summary>The directory sign-in, where one is registered; the container sets it.</summary>
+    public IEnumerable<ActiveDirectoryAuthentication> UserAuthentications { set => _userAuthentications = value; }
+
+    private IEnumerable<ActiveDirectoryAuthentication> _userAuthentications = [];
+
+    // Cleared when DeactivateAsync has removed the user.
+    private bool _isEnabled = true;
+    private bool _isActive = true;
+
+    private Task WithDbDataContextAsync(Func<DbDataContext, Task> work) => DependencyInjectionContainer.WithDbDataContextAsync(work);
+
+    /// <summary>Users that are not archived, locked ones included, hold a seat.</summary>
+    private async Task<int> ActiveUsersCountAsync(CancellationToken cancellationToken) =>
+        (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Count(u => !u.Archived);
+
+    private async Task<bool> IsUsernameAvailableAsync(string username, CancellationToken cancellationToken) =>
+        (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).All(u => u.Username != username);
+
+    public Task<IEnumerable<ServerUser>> GetUsersAsync(CancellationToken cancellationToken) => _userDatabase.GetAllUsersAsync(cancellationToken);
+
+    /// <summary>The active user with the source's username, else a new user made from the source.</summary>
+    private async Task<GetOrCreateUserResult> GetOrCreateUserUnsafe(IUserSource userSource, CancellationToken cancellationToken)
+    {
+        var user = await _userDatabase.GetActiveUserByIdentifierAsync(userSource.Username, cancellationToken).ConfigureAwait(false);
+        return user != null ? new(false, user) : new(true, await CreateUserAsync(userSource, cancellationToken).ConfigureAwait(false));
+    }
+
+    /// <summary>Locking only sets the lock secret: the account, its data and its seat stay.</summary>
+    private void PreventUserTerminationFromInvokingJustByLockingUser(IUserSource user)
+    {
+    }
+
+    /// <summary>What the current user may do to this user: the rule of MayThisUserPerformServerUserOperationsAsync.</summary>
+    public async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(ServerUser user, int currentUserId, CancellationToken cancellationToken = default)
+    {
+        var countTowardsLicenceCount = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        var operationsBuilder = new UsersAllowedOperationsBuilder(
+            new UserAllowedOperationsBuilder(_globalAppSettings.GetSnapshot().AuthenticationType(), currentUserId, countTowardsLicenceCount));
+        return operationsBuilder.GetAllowedOperations(user).ToHashSet();
     }
 }

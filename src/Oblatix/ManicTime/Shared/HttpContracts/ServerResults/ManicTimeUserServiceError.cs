@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.HttpContracts.ServerResults;
+
+public enum ManicTimeUserServiceError
+{
+    UserNotFound,
+    MultipleMatchingUsers,
+}
