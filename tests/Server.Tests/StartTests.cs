@@ -19,12 +19,12 @@ public class StartTests
         using (var server = new ServerFactory())
         {
             dataDir = server.DataDir;
-            Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client().GetAsync("ui-api/license")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client().GetAsync("ui-api/screenshotsSettings")).StatusCode);
             var refused = await server.Client().PostAsJsonAsync("ui-api/login", new { username = "admin", password = "wrong" });
             Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
 
             client = await server.SignInAsync();
-            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("ui-api/license")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("ui-api/screenshotsSettings")).StatusCode);
             var login = await server.Client().PostAsJsonAsync("ui-api/login", new { username = "admin", password = "admin" });
             cookie = login.Headers.GetValues("Set-Cookie").First().Split(';')[0];
         }
@@ -33,7 +33,7 @@ public class StartTests
         Assert.ThrowsAny<Exception>(() => XElement.Parse(File.ReadAllText(keyFile)));
 
         using var restarted = new ServerFactory(dataDir);
-        var request = new HttpRequestMessage(HttpMethod.Get, "ui-api/license");
+        var request = new HttpRequestMessage(HttpMethod.Get, "ui-api/screenshotsSettings");
         request.Headers.Add("Cookie", cookie);
         Assert.Equal(HttpStatusCode.OK, (await restarted.CreateClient().SendAsync(request)).StatusCode);
         Assert.Single(Directory.GetFiles(Path.Combine(dataDir, "keys"), "*.xml"));

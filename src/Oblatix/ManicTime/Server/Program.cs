@@ -59,7 +59,7 @@ public class Program
             {
                 await next(context);
             }
-            catch (Exception e) when (e is UnauthorizedAccessException or NotFoundException or OperationValidationException && !context.Response.HasStarted)
+            catch (Exception e) when (e is UnauthorizedAccessException or NotFoundException or OperationValidationException or ArgumentException && !context.Response.HasStarted)
             {
                 context.Response.StatusCode = e switch
                 {

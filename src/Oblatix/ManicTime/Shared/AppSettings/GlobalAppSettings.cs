@@ -85,6 +85,8 @@ public interface IGlobalAppSettingsSnapshot
 
 public interface IGlobalAppSettingsUpdater : IDisposable
 {
+    T? Get<T>(string rootKey);
+
     void Set(string rootKey, object? value);
 
     void Delete(string rootKey);
@@ -124,6 +126,8 @@ internal class GlobalAppSettingsUpdater : IGlobalAppSettingsUpdater
         _file = file;
         _release = release;
     }
+
+    public T? Get<T>(string rootKey) => _data[rootKey] is { Type: not JTokenType.Null } token ? token.ToObject<T>() : default;
 
     public void Set(string rootKey, object? value) => _data[rootKey] = value is null ? JValue.CreateNull() : JToken.FromObject(value);
 
