@@ -6,6 +6,7 @@ using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Mediator;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -31,6 +32,8 @@ public class Program
                 .UseSqlite("Data Source=" + Path.Combine(c.Resolve<GlobalAppSettings>().DataDir, "server.db")).Options))
             .AsSelf().As<DbDataContext>().As<IDbDataContext>().InstancePerLifetimeScope();
         containerBuilder.RegisterModule<ManicTimeAuthenticationModule>();
+        containerBuilder.RegisterType<RequestMediator>();
+        containerBuilder.RegisterAssemblyTypes(typeof(Program).Assembly).AsClosedTypesOf(typeof(IRequestHandler<,>));
         var container = containerBuilder.Build();
 
         // The framework's services live in a child scope of the program's container.
