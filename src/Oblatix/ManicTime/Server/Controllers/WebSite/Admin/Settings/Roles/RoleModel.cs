@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Security.UserDatabase;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Users;
 
