@@ -3,9 +3,14 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -31,6 +36,11 @@ public class Program
                 .UseSqlite("Data Source=" + Path.Combine(c.Resolve<GlobalAppSettings>().DataDir, "server.db")).Options))
             .AsSelf().As<DbDataContext>().As<IDbDataContext>().InstancePerLifetimeScope();
         containerBuilder.RegisterModule<ManicTimeAuthenticationModule>();
+        containerBuilder.RegisterModule<MyTimelinesModule>();
+        containerBuilder.RegisterType<TimelineService>().As<ITimelineService>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<TagImportService>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<TimelineLockService>().SingleInstance();
         var container = containerBuilder.Build();
 
         // The framework's services live in a child scope of the program's container.

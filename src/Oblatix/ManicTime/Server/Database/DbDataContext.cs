@@ -22,6 +22,8 @@ public class DbDataContext : DbContext, IDbDataContext
     public DbSet<ServerRoleMember> ServerRoleMember { get; set; }
 
     public DbSet<UserTimeline> UserTimeline { get; set; }
+
+    public DbSet<TimelineTag> TimelineTag { get; set; }
 }
 
 /// <summary>
