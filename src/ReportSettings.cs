@@ -41,7 +41,7 @@ internal class ReportSettings
                 this.comment = value;
                 // A new comment discards the key and both derived values, so they are rebuilt to
                 // match the new text.
-                this.signingProvider = CryptoHelper.xcn();
+                this.signingProvider = CryptoHelper.CreateRsaProvider();
                 this.payload = null;
                 this.checksum = null;
             }
@@ -207,15 +207,15 @@ internal class ReportSettings
             else if ((name == StringConstants.yyn(39530)))
             {
                 // The key element is read into the existing provider rather than replacing it.
-                CryptoHelper.xcg(this.signingProvider, reader, StringConstants.yyn(39530));
+                CryptoHelper.ReadRsaParameters(this.signingProvider, reader, StringConstants.yyn(39530));
             }
             else if ((name == StringConstants.yyn(39458)))
             {
-                this.payload = CryptoHelper.xcd(reader, StringConstants.yyn(39458));
+                this.payload = CryptoHelper.ReadBase64Element(reader, StringConstants.yyn(39458));
             }
             else if ((name == StringConstants.yyn(39426)))
             {
-                this.checksum = CryptoHelper.xcd(reader, StringConstants.yyn(39426));
+                this.checksum = CryptoHelper.ReadBase64Element(reader, StringConstants.yyn(39426));
             }
             else if ((name == StringConstants.yyn(39542)))
             {
@@ -254,7 +254,7 @@ internal class ReportSettings
             writer.WriteElementString(StringConstants.yyn(39967), this.Comment);
         }
         // The key is written with its private parts only when includePrivate is true.
-        CryptoHelper.xcf(this.SigningProvider, writer, StringConstants.yyn(40175), includePrivate);
+        CryptoHelper.WriteRsaParameters(this.SigningProvider, writer, StringConstants.yyn(40175), includePrivate);
         // Reading Payload and Checksum here may regenerate them first, so they are never written
         // as null from this class.
         writer.WriteElementString(StringConstants.yyn(40130), System.Convert.ToBase64String(this.Payload));
@@ -284,6 +284,6 @@ internal class ReportSettings
         // Starts at the lower bound so a fresh record already satisfies the SortOrder range.
         this.sortOrder = ConstantProvider.yyt(7);
         this.isHidden = ConstantProvider.yyt(2) != 0;
-        this.signingProvider = CryptoHelper.xcn();
+        this.signingProvider = CryptoHelper.CreateRsaProvider();
     }
 }

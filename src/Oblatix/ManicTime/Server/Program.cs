@@ -30,12 +30,16 @@ public class Program
         containerBuilder.Register(c => new DbAdminDataContext(new DbContextOptionsBuilder()
                 .UseSqlite("Data Source=" + Path.Combine(c.Resolve<GlobalAppSettings>().DataDir, "server.db")).Options))
             .AsSelf().As<DbDataContext>().As<IDbDataContext>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<LicenseCatalog>().SingleInstance();
+        containerBuilder.RegisterType<LicenseResolver>().SingleInstance();
+        containerBuilder.RegisterType<LicenseWriter>().SingleInstance();
         containerBuilder.RegisterModule<ManicTimeAuthenticationModule>();
         var container = containerBuilder.Build();
 
         // The framework's services live in a child scope of the program's container.
         builder.Host.UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(container));
-        builder.Services.AddControllers().AddNewtonsoftJson();
+        // A null result answers 200 with JSON null (no 204), as the licence page's GET does without a licence.
+        builder.Services.AddControllers(o => o.OutputFormatters.RemoveType<Microsoft.AspNetCore.Mvc.Formatters.HttpNoContentOutputFormatter>()).AddNewtonsoftJson();
         builder.Services.AddDataProtectionKeyManagement(container);
         ManicTimeAuthenticationModule.AddCookieAuthentication(builder.Services);
         builder.Services.AddApplicationInsightsTelemetry();
@@ -45,6 +49,9 @@ public class Program
 
         XmlAesEncryption.SetEncryptionKey(CharCodeDecoder.DecodeString(configuration["DataProtection:Key"]));
         XmlAesEncryption.SetInitializationVector(CharCodeDecoder.DecodeString(configuration["DataProtection:Vector"]));
+        // The seat limit is the resolved licence's, or the trial's when none resolves.
+        var licenseResolver = container.Resolve<LicenseResolver>();
+        ServerContext.AppSettings = new ServerAppSettings(configuration, () => licenseResolver.Resolve()?.Key.MaxSeats ?? LicenseResult.TrialSeats);
         Directory.CreateDirectory(container.Resolve<GlobalAppSettings>().DataDir);
         using (var scope = container.BeginLifetimeScope())
         {

@@ -47,7 +47,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
 
             // A trial shows only its seat count. The licence name, key and upgrade expiry are left
             // null.
-            if (licenseSettings.Info.Kind == LicenseType.Trial)
+            if (licenseSettings.Info.Kind == LicenseKind.Trial)
             {
                 return new LicenseViewModel
                 {
@@ -79,11 +79,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
             {
                 var licenseSettings = _licenseDataProvider.CheckLicenseKey(licenseName?.Trim(), licenseKey?.Trim());
 
-                // A null lookup result means the key is invalid. Otherwise the IsEnabled flag
-                // decides between the Expired result and a success that carries the expiry and
+                // A null lookup result means the key is invalid. Otherwise a disabled entitlement
+                // gives the Expired result and an enabled one a success that carries the expiry and
                 // seat count.
                 return licenseSettings != null
-                    ? licenseSettings.IsEnabled
+                    ? !licenseSettings.IsEnabled
                         ? LicenseCheckResult.Expired
                         : new LicenseCheckResult(null,
                             licenseSettings.ExpiryDate?.ToDateTime(TimeOnly.MinValue),

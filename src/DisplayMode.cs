@@ -1,0 +1,8 @@
+/// <summary>
+/// How key bytes are written as text.
+/// </summary>
+internal enum DisplayMode
+{
+    Hex,
+    Base32,
+}

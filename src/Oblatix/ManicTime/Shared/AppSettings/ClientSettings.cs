@@ -1,0 +1,28 @@
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+public static class ClientSettingsExtensions
+{
+    public static ClientSettings GetClientSettings(this IGlobalAppSettingsSnapshot snapshot) => new(snapshot);
+}
+
+/// <summary>
+/// The settings that the server hands to its clients.
+/// </summary>
+public class ClientSettings
+{
+    private readonly IGlobalAppSettingsSnapshot _snapshot;
+
+    public ClientSettings(IGlobalAppSettingsSnapshot snapshot)
+    {
+        _snapshot = snapshot;
+    }
+
+    public GlobalClientSettings? DeserializeGlobal() => new(_snapshot.Get<LicensingSettings>("Licensing"));
+}
+
+public record GlobalClientSettings(LicensingSettings? Licensing);
+
+public class LicensingSettings
+{
+    public string? License { get; set; }
+}
