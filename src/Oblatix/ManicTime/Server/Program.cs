@@ -3,9 +3,28 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -30,12 +49,39 @@ public class Program
         containerBuilder.Register(c => new DbAdminDataContext(new DbContextOptionsBuilder()
                 .UseSqlite("Data Source=" + Path.Combine(c.Resolve<GlobalAppSettings>().DataDir, "server.db")).Options))
             .AsSelf().As<DbDataContext>().As<IDbDataContext>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<LicenseCatalog>().SingleInstance();
+        containerBuilder.RegisterType<LicenseResolver>().SingleInstance();
+        containerBuilder.RegisterType<LicenseWriter>().SingleInstance();
         containerBuilder.RegisterModule<ManicTimeAuthenticationModule>();
+        containerBuilder.RegisterType<RequestMediator>();
+        containerBuilder.RegisterAssemblyTypes(typeof(Program).Assembly).AsClosedTypesOf(typeof(IRequestHandler<,>));
+        containerBuilder.RegisterModule<MyTimelinesModule>();
+        containerBuilder.RegisterType<TimelineService>().As<ITimelineService>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<TagImportService>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<TimelineLockService>().SingleInstance();
+        containerBuilder.RegisterType<TokenGenerator>().SingleInstance();
+        containerBuilder.RegisterType<DependencyInjectionContainer>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+        containerBuilder.RegisterType<FileWindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        containerBuilder.RegisterType<ServerRoleDatabase>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<TeamDatabase>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<LeaveService>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<LeaveTypeDatabase>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<AnnualLeaveDatabase>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<NotificationService>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<TagCombinationListDatabase>().InstancePerLifetimeScope();
+        containerBuilder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+        containerBuilder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
+        // The constructor takes the services; the database context and the directory sign-in are properties.
+        containerBuilder.RegisterType<UserService>().AsSelf().As<IUserService>().InstancePerLifetimeScope().PropertiesAutowired();
         var container = containerBuilder.Build();
 
         // The framework's services live in a child scope of the program's container.
         builder.Host.UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(container));
-        builder.Services.AddControllers().AddNewtonsoftJson();
+        // A null result answers 200 with JSON null (no 204), as the licence page's GET does without a licence.
+        builder.Services.AddControllers(o => o.OutputFormatters.RemoveType<Microsoft.AspNetCore.Mvc.Formatters.HttpNoContentOutputFormatter>()).AddNewtonsoftJson();
         builder.Services.AddDataProtectionKeyManagement(container);
         ManicTimeAuthenticationModule.AddCookieAuthentication(builder.Services);
         builder.Services.AddApplicationInsightsTelemetry();
@@ -45,6 +91,11 @@ public class Program
 
         XmlAesEncryption.SetEncryptionKey(CharCodeDecoder.DecodeString(configuration["DataProtection:Key"]));
         XmlAesEncryption.SetInitializationVector(CharCodeDecoder.DecodeString(configuration["DataProtection:Vector"]));
+        SecretProtector.UseKey(CharCodeDecoder.DecodeString(configuration["DataProtection:Key"]), CharCodeDecoder.DecodeString(configuration["DataProtection:Vector"]));
+        ApplicationLog.Logger = container.Resolve<ILoggerFactory>().CreateLogger("Application");
+        // The seat limit is the resolved licence's, or the trial's when none resolves.
+        var licenseResolver = container.Resolve<LicenseResolver>();
+        ServerContext.AppSettings = new ServerAppSettings(configuration, () => licenseResolver.Resolve()?.Key.MaxSeats ?? LicenseResult.TrialSeats);
         Directory.CreateDirectory(container.Resolve<GlobalAppSettings>().DataDir);
         using (var scope = container.BeginLifetimeScope())
         {
@@ -59,7 +110,7 @@ public class Program
             {
                 await next(context);
             }
-            catch (Exception e) when (e is UnauthorizedAccessException or NotFoundException or OperationValidationException && !context.Response.HasStarted)
+            catch (Exception e) when (e is UnauthorizedAccessException or NotFoundException or OperationValidationException or ArgumentException && !context.Response.HasStarted)
             {
                 context.Response.StatusCode = e switch
                 {

@@ -24,6 +24,8 @@ public class DbDataContext : DbContext, IDbDataContext
 
     public DbSet<UserTimeline> UserTimeline { get; set; }
 
+    public DbSet<TimelineTag> TimelineTag { get; set; }
+
     // The tables of the user service.
     public DbSet<BillableAccessRequest> BillableAccessRequest { get; set; }
     public DbSet<ContentEditorCanSkipApprovalRequest> ContentEditorCanSkipApprovalRequest { get; set; }

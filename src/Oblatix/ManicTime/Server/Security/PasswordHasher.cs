@@ -13,4 +13,7 @@ public class PasswordHasher
 
     public bool VerifyPassword(string passwordHash, string password) =>
         _hasher.VerifyHashedPassword(this, passwordHash, password) != PasswordVerificationResult.Failed;
+
+    /// <summary>Prepares for a directory password hash; this hasher computes hashes when asked and keeps none.</summary>
+    public Task PrehashPasswordAsync(string? passwordHash, CancellationToken cancellationToken) => Task.CompletedTask;
 }

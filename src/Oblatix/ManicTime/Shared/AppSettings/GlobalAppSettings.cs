@@ -42,6 +42,10 @@ public class GlobalAppSettings
         return new GlobalAppSettingsUpdater(Load(scope), FileOf(scope), () => UpdateLock.Release());
     }
 
+    /// <summary>The updater of one scope, given as a list.</summary>
+    public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[] scopes, CancellationToken cancellationToken = default) =>
+        GetUpdaterAsync(scopes.Single(), cancellationToken);
+
     private string FileOf(SettingsScope scope) => Path.Combine(DataDir, "settings", scope.Type + scope.Id + ".json");
 
     private JObject Load(SettingsScope scope)
@@ -85,6 +89,8 @@ public interface IGlobalAppSettingsSnapshot
 
 public interface IGlobalAppSettingsUpdater : IDisposable
 {
+    T? Get<T>(string rootKey);
+
     void Set(string rootKey, object? value);
 
     void Delete(string rootKey);
@@ -124,6 +130,8 @@ internal class GlobalAppSettingsUpdater : IGlobalAppSettingsUpdater
         _file = file;
         _release = release;
     }
+
+    public T? Get<T>(string rootKey) => _data[rootKey] is { Type: not JTokenType.Null } token ? token.ToObject<T>() : default;
 
     public void Set(string rootKey, object? value) => _data[rootKey] = value is null ? JValue.CreateNull() : JToken.FromObject(value);
 
