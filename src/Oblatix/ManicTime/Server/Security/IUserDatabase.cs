@@ -83,7 +83,8 @@ public class UserDatabase : IUserDatabase
         user.Username = changes.Username ?? user.Username;
         user.DisplayName = changes.FullName ?? user.DisplayName;
         user.Email = changes.EmailAddress ?? user.Email;
-        user.SupervisedBy = changes.SupervisedBy ?? user.SupervisedBy;
+        if (changes.SupervisedBySet)
+            user.SupervisedBy = changes.SupervisedBy;
         user.Password = changes.PasswordHash ?? user.Password;
         if (changes.SetDatePasswordWasChanged)
             user.PasswordChangedDate = DateTime.UtcNow;

@@ -2,10 +2,15 @@ using System.Collections.Concurrent;
 
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
-/// <summary>Runs work for one key at a time; work for other keys runs alongside.</summary>
+/// <summary>
+/// Runs work for one key at a time; work for other keys runs alongside. The locks are shared by
+/// every instance, so that instances held by per-request services still exclude each other.
+/// </summary>
 public class AsyncLockWithKey(bool ignoreCase)
 {
-    private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = new(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new(StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, SemaphoreSlim> LocksIgnoringCase = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = ignoreCase ? LocksIgnoringCase : Locks;
 
     public async Task<T> RunExclusiveAsync<T>(string key, Func<Task<T>> work)
     {

@@ -69,17 +69,21 @@ public class ManicTimeUser(string username, string? displayName, string? passwor
     public bool ValidateEmail() => MailAddress.TryCreate(Username, out var address) && address.Address == Username;
 }
 
-/// <summary>Changes for IUserDatabase.UpdateUserAsync: a null value leaves the stored one.</summary>
+/// <summary>
+/// Changes for IUserDatabase.UpdateUserAsync: a null value leaves the stored one, except that the
+/// supervisor and the primary team, once set, are written even when null (which clears them).
+/// </summary>
 public class UserChanges
 {
+    private string? _supervisedBy;
     private int? _primaryTeamId;
     public string? Username { get; set; }
     public string? FullName { get; set; }
     public string? EmailAddress { get; set; }
-    public string? SupervisedBy { get; set; }
+    public bool SupervisedBySet { get; private set; }
+    public string? SupervisedBy { get => _supervisedBy; set { _supervisedBy = value; SupervisedBySet = true; } }
     public string? PasswordHash { get; set; }
     public bool SetDatePasswordWasChanged { get; set; }
-    /// <summary>Once set, even to null, the primary team is written.</summary>
     public bool PrimaryTeamIdSet { get; private set; }
     public int? PrimaryTeamId { get => _primaryTeamId; set { _primaryTeamId = value; PrimaryTeamIdSet = true; } }
 }
