@@ -1,7 +1,9 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
+using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Auth;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Database;
@@ -64,7 +66,13 @@ public class Program
         containerBuilder.RegisterType<DependencyInjectionContainer>().InstancePerLifetimeScope();
         containerBuilder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().InstancePerLifetimeScope();
         containerBuilder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
-        containerBuilder.RegisterType<FileWindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        // The directory: the program's own on Windows (RegisterActiveDirectory), elsewhere the stand-in's file.
+        containerBuilder.RegisterActiveDirectory();
+        if (OperatingSystem.IsWindows())
+            containerBuilder.Register(c => c.Resolve<IActiveDirectoryApi>()).As<IWindowsUserFinder>().SingleInstance();
+        else
+            containerBuilder.RegisterType<FileWindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        containerBuilder.RegisterType<ActiveDirectoryAuthentication>().SingleInstance();
         containerBuilder.RegisterType<ServerRoleDatabase>().InstancePerLifetimeScope();
         containerBuilder.RegisterType<TeamDatabase>().InstancePerLifetimeScope();
         containerBuilder.RegisterType<LeaveService>().InstancePerLifetimeScope();
@@ -93,6 +101,7 @@ public class Program
         XmlAesEncryption.SetInitializationVector(CharCodeDecoder.DecodeString(configuration["DataProtection:Vector"]));
         SecretProtector.UseKey(CharCodeDecoder.DecodeString(configuration["DataProtection:Key"]), CharCodeDecoder.DecodeString(configuration["DataProtection:Vector"]));
         ApplicationLog.Logger = container.Resolve<ILoggerFactory>().CreateLogger("Application");
+        WindowsUser.Finder = container.Resolve<IWindowsUserFinder>();
         // The seat limit is the resolved licence's, or the trial's when none resolves.
         var licenseResolver = container.Resolve<LicenseResolver>();
         ServerContext.AppSettings = new ServerAppSettings(configuration, () => licenseResolver.Resolve()?.Key.MaxSeats ?? LicenseResult.TrialSeats);

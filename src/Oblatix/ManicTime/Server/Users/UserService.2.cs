@@ -114,7 +114,7 @@ public partial class UserService
   }
 
   /// <summary>
-  /// Removes every row tied to the user, table by table, and finishes with the user row itself.
+  /// Removes every row tied to the user, table by table, but not the user row: DeactivateAsync marks it.
   /// Where a table links two users (from/to, request/merge), rows are matched on either side, so a
   /// request the user sent and one the user received both go.
   /// </summary>
@@ -423,7 +423,7 @@ public partial class UserService
       dbContext.StateSnapshot
         .RemoveRange(
           dbContext.StateSnapshot
-            .Where(w => w.Id == user.Id)
+            .Where(w => w.UserId == user.Id)
         );
     });
 
@@ -475,14 +475,6 @@ public partial class UserService
     await DependencyInjectionContainer.WithDbAdminDataContextAsync(async dbContext => {
       dbContext.SuggestedActivity.RemoveRange(
         dbContext.SuggestedActivity.Where(w => w.Id == user.Id)); });
-
-    // The ServerUser row is removed last, after every table that points at the user by one of its
-    // id columns. New reference tables belong above this step.
-    await DependencyInjectionContainer.WithDbDataContextAsync(async dbContext => {
-      dbContext.ServerUser.RemoveRange(
-        dbContext.ServerUser.Where(w => w.Id == user.Id)
-      );
-    });
 
   }
   /// <summary>
@@ -543,6 +535,8 @@ public partial class UserService
       // Shares are matched by their creator, not by timeline, so this also removes shares the user
       // created on timelines that belong to others.
       dbContext.TimelineShare.RemoveRange(dbContext.TimelineShare.Where(w => w.CreatedByUserId == userId)); });
+    // Then the timelines themselves, with their tags.
+    await _timelineService.DeleteTimelinesOfUserAsync(userId, cancellationToken);
   }
   /// <summary>
   /// Deactivates a <see cref="ServerUser"/>.

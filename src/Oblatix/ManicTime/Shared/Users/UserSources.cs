@@ -88,16 +88,19 @@ public class UserChanges
     public int? PrimaryTeamId { get => _primaryTeamId; set { _primaryTeamId = value; PrimaryTeamIdSet = true; } }
 }
 
-/// <summary>A directory account; the finder that made it holds its details.</summary>
+/// <summary>A directory account; made by a finder it holds its details, made by key it asks the directory.</summary>
 public class WindowsUser(string domain, string userKey, bool loadDetails)
 {
+    /// <summary>The directory that the program registered; set at start.</summary>
+    public static IWindowsUserFinder? Finder { get; set; }
+
     public string Domain { get; } = domain;
     public string UserKey { get; } = userKey;
     public bool LoadDetails { get; } = loadDetails;
     public string? Username { get; init; }
     public WindowsUserDetails? Details { get; init; }
 
-    public Task<WindowsUserDetails?> GetUserDetailsAsync() => Task.FromResult(LoadDetails ? Details : null);
+    public Task<WindowsUserDetails?> GetUserDetailsAsync() => Task.FromResult(LoadDetails ? Details ?? Finder?.FindBySecurityId(UserKey)?.Details : null);
 
     public Task<WindowsUserDetails?> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) => GetUserDetailsAsync();
 }
