@@ -1,4 +1,4 @@
-// Stand-in for the directory (Active Directory), which this system can't reach: the accounts are
+// Stand-in for the directory (Active Directory) on systems other than Windows, which can't reach it: the accounts are
 // read from the JSON file named by the setting ActiveDirectory:UsersFile, a list of
 // { "Sid", "Username", "FullName", "Email", "Supervisor", "PasswordHash", "Domain" }.
 using System.Runtime.CompilerServices;
