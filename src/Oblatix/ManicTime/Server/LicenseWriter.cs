@@ -19,7 +19,7 @@ internal class LicenseWriter
         var value = info.Kind == LicenseKind.Migration ? "[CURRENT_OS_USER]" : info.Format();
 
         using var updater = await this.settings.GetUpdaterAsync(SettingsScope.Global, cancellationToken).ConfigureAwait(false);
-        updater.Set("Licensing", new LicensingSettings { License = value });
+        updater.Set(LicensingSettings.RootKey, new LicensingSettings { License = value });
         await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 }

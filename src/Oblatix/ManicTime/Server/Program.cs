@@ -97,9 +97,11 @@ public class Program
 
         var app = builder.Build();
 
-        XmlAesEncryption.SetEncryptionKey(CharCodeDecoder.DecodeString(configuration["DataProtection:Key"]));
-        XmlAesEncryption.SetInitializationVector(CharCodeDecoder.DecodeString(configuration["DataProtection:Vector"]));
-        SecretProtector.UseKey(CharCodeDecoder.DecodeString(configuration["DataProtection:Key"]), CharCodeDecoder.DecodeString(configuration["DataProtection:Vector"]));
+        var key = CharCodeDecoder.DecodeString(configuration["DataProtection:Key"]);
+        var vector = CharCodeDecoder.DecodeString(configuration["DataProtection:Vector"]);
+        XmlAesEncryption.SetEncryptionKey(key);
+        XmlAesEncryption.SetInitializationVector(vector);
+        SecretProtector.UseKey(key, vector);
         ApplicationLog.Logger = container.Resolve<ILoggerFactory>().CreateLogger("Application");
         WindowsUser.Finder = container.Resolve<IWindowsUserFinder>();
         // The seat limit is the resolved licence's, or the trial's when none resolves.

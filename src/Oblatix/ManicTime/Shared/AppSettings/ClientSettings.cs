@@ -17,12 +17,14 @@ public class ClientSettings
         _snapshot = snapshot;
     }
 
-    public GlobalClientSettings? DeserializeGlobal() => new(_snapshot.Get<LicensingSettings>("Licensing"));
+    public GlobalClientSettings? DeserializeGlobal() => new(_snapshot.Get<LicensingSettings>(LicensingSettings.RootKey));
 }
 
 public record GlobalClientSettings(LicensingSettings? Licensing);
 
 public class LicensingSettings
 {
+    public const string RootKey = "Licensing";
+
     public string? License { get; set; }
 }

@@ -111,7 +111,9 @@ internal class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
         _dataDir = dataDir;
     }
 
-    public T? Get<T>(string rootKey) => _data[rootKey] is { Type: not JTokenType.Null } token ? token.ToObject<T>() : default;
+    public T? Get<T>(string rootKey) => Read<T>(_data, rootKey);
+
+    internal static T? Read<T>(JObject data, string rootKey) => data[rootKey] is { Type: not JTokenType.Null } token ? token.ToObject<T>() : default;
 
     public string DataDir() => _dataDir;
 
@@ -131,7 +133,7 @@ internal class GlobalAppSettingsUpdater : IGlobalAppSettingsUpdater
         _release = release;
     }
 
-    public T? Get<T>(string rootKey) => _data[rootKey] is { Type: not JTokenType.Null } token ? token.ToObject<T>() : default;
+    public T? Get<T>(string rootKey) => GlobalAppSettingsSnapshot.Read<T>(_data, rootKey);
 
     public void Set(string rootKey, object? value) => _data[rootKey] = value is null ? JValue.CreateNull() : JToken.FromObject(value);
 

@@ -13,7 +13,7 @@ public class ServerUser
 
     public int UserId => Id;
 
-    public string UserType { get; set; } = "ManicTime";
+    public string UserType { get; set; } = Users.UserType.ManicTime;
 
     public string? UserKey { get; set; }
 

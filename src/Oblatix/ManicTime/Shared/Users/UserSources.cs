@@ -1,16 +1,18 @@
 using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Text;
+using Oblatix.CodeGeneration;
 using Oblatix.ManicTime.Server.Security;
 
 namespace Oblatix.ManicTime.Shared.Users;
 
 public interface IUserService;
 
+/// <summary>The user types are the names of the authentication types.</summary>
 public static class UserType
 {
-    public const string ManicTime = "ManicTime";
-    public const string Windows = "Windows";
+    public const string ManicTime = AuthenticationType.ManicTime;
+    public const string Windows = AuthenticationType.Windows;
 }
 
 public enum LicenceLevel

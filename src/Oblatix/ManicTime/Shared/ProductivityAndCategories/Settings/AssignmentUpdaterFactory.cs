@@ -16,7 +16,7 @@ public class AssignmentUpdaterFactory(GlobalAppSettings globalAppSettings)
     public async Task<AssignmentUpdater> CreateAsync(CancellationToken cancellationToken)
     {
         var updater = await globalAppSettings.GetUpdaterAsync(SettingsScope.Global, cancellationToken).ConfigureAwait(false);
-        return new AssignmentUpdater(updater, globalAppSettings.GetSnapshot().Get<List<Assignment>>(AssignmentUpdater.RootKey) ?? []);
+        return new AssignmentUpdater(updater, updater.Get<List<Assignment>>(AssignmentUpdater.RootKey) ?? []);
     }
 }
 
