@@ -61,8 +61,10 @@ internal class FileXmlRepository : IXmlRepository
             dataDirectory.Create();
 
         var bytes = XmlAesEncryption.EncryptXml(element);
-        // An existing file with the same friendly name is overwritten.
-        File.WriteAllBytes(file, bytes);
+        // An existing file with the same friendly name is overwritten. The bytes are written
+        // beside it first, so a reader never sees a partly written key file.
+        File.WriteAllBytes(file + ".tmp", bytes);
+        File.Move(file + ".tmp", file, true);
     }
 
     private XElement? GetElement(FileSystemInfo fileSystemInfo)
@@ -81,9 +83,11 @@ internal class FileXmlRepository : IXmlRepository
         catch (Exception e)
         {
             _logger.LogError(e, "Could not load key from file {File}", fileName);
-            // A file that cannot be read or decrypted is deleted, for example after the key or
-            // vector changes. The protected data it covered can no longer be read.
-            File.Delete(fileName);
+            // A file that cannot be decrypted is deleted, for example after the key or vector
+            // changes. The protected data it covered can no longer be read. A file that cannot be
+            // read for now, such as one held open elsewhere, is kept.
+            if (e is not IOException and not UnauthorizedAccessException)
+                File.Delete(fileName);
             xElement = null;
         }
 

@@ -35,7 +35,8 @@ public class SettingsPagesTests
     }
 
     private static async Task<ClientValidStatus> CheckUserAsync(HttpClient client, string name) =>
-        (ClientValidStatus)int.Parse(await client.GetStringAsync("ui-api/setup/checkUser?clientUsername=" + Uri.EscapeDataString(name)));
+        (ClientValidStatus)int.Parse(await (await client.PostAsync("ui-api/setup/checkUser",
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["clientUsername"] = name, ["clientPassword"] = "x" }))).Content.ReadAsStringAsync());
 
     [Fact]
     public async Task ScreenshotsSettingsAreSavedAndRead()
@@ -141,5 +142,7 @@ public class SettingsPagesTests
 
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("ui-api/screenshotsSettings")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("ui-api/setup/checkUser?clientUsername=admin", null)).StatusCode);
     }
 }

@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.AppInsights;
 
 namespace Server.Tests;
@@ -37,6 +38,12 @@ public class StartTests
         request.Headers.Add("Cookie", cookie);
         Assert.Equal(HttpStatusCode.OK, (await restarted.CreateClient().SendAsync(request)).StatusCode);
         Assert.Single(Directory.GetFiles(Path.Combine(dataDir, "keys"), "*.xml"));
+
+        // A key file held open elsewhere is skipped for now, not deleted.
+        var repository = restarted.Services.GetRequiredService<FileXmlRepository>();
+        using (File.Open(keyFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Empty(repository.GetAllElements());
+        Assert.Single(repository.GetAllElements());
     }
 
     private class Sink : ITelemetryProcessor

@@ -57,7 +57,8 @@ public class UserRemovalAndDirectoryTests : IDisposable
             _db.AddRange(new UserTimeline { Id = id, UserId = id }, new TimelineTag { TimelineId = id }, new UserTimelinePermission { UserId = id, TimelineId = id },
                 new LeaveRequest { UserId = id, AbsenceRequestFromUserId = id, AbsenceRequestToUserId = id, AbsenceRequestMergeUserId = id },
                 new UserLeave { UserId = id }, new ServerRoleMember { UserId = id }, new Notification { UserId = id }, new CustomWorkTimeSetting { UserId = id },
-                new StateSnapshot { UserId = id }, new BillableProjectsUserWidget { CurrentUserId = id });
+                new StateSnapshot { UserId = id }, new BillableProjectsUserWidget { CurrentUserId = id },
+                new UserGroup { Id = 100 + id, UserId = id }, new TeamLeave { ReportUserGroupId = 100 + id }, new UserGroupProject { ReportUserGroupId = 100 + id });
             Directory.CreateDirectory(Path.Combine(_server.DataDir, "Screenshots", "" + id));
             using var userSettings = await Get<GlobalAppSettings>().GetUpdaterAsync(SettingsScopes.User(id));
             userSettings.Set("Dashboard", 1);
@@ -72,7 +73,8 @@ public class UserRemovalAndDirectoryTests : IDisposable
 
     private static readonly string[] Columns = ["ServerUser.Id", "UserTimeline.UserId", "TimelineTag.TimelineId", "UserTimelinePermission.UserId",
         "LeaveRequest.AbsenceRequestFromUserId", "UserLeave.UserId", "ServerRoleMember.UserId", "Notification.UserId", "CustomWorkTimeSetting.UserId",
-        "StateSnapshot.UserId", "BillableProjectsUserWidget.CurrentUserId", "TeamMember.UserId"];
+        "StateSnapshot.UserId", "BillableProjectsUserWidget.CurrentUserId", "TeamMember.UserId",
+        "TeamLeave.ReportUserGroupId - 100", "UserGroupProject.ReportUserGroupId - 100"]; // the user's group has id 100 + user id
 
     private Dictionary<string, int> Rows(int id)
     {
@@ -135,7 +137,8 @@ public class UserRemovalAndDirectoryTests : IDisposable
     {
         var users = await ThreeUsersAsync();
         await _users.DeactivateAsync(users[1], None);
-        AssertRemoved(users, "LeaveRequest", "UserLeave", "UserTimeline", "UserTimelinePermission", "Notification", "StateSnapshot", "BillableProjectsUserWidget");
+        AssertRemoved(users, "LeaveRequest", "UserLeave", "UserTimeline", "UserTimelinePermission", "Notification", "StateSnapshot", "BillableProjectsUserWidget",
+            "TeamLeave", "UserGroupProject");
         Assert.Equal(DateTime.MinValue, Stored(users[1].Id)!.PasswordChangedDate);
         Assert.Equal("b", Assert.Single(Get<DbDataContext>().NewHistoryRecord).NewData);
 
@@ -176,6 +179,11 @@ public class UserRemovalAndDirectoryTests : IDisposable
         Assert.Equal(("ghost", "Ghost", null, null, "hash"), Details(ghost));
         Assert.Equal("bob", Details(carl).Item1);
         Assert.Equal("bob - used to be bob", Details(bob).Item1);
+
+        // A supervisor removed in the directory is cleared.
+        Accounts(["S-1", "ann", "Ann Smith", "ann@new.example"]);
+        await _users.UpdateUserDetailsFromActiveDirectoryAsync([Stored(ann.Id)!], None);
+        Assert.Null(Details(ann).Item4);
     }
 
     [Fact]

@@ -100,7 +100,7 @@ public class UserServiceTests : IDisposable
         Assert.NotNull(locked.LockSecret);
         Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync("ann@example.com", "pw1"));
         var client = await _server.SignInAsync();
-        var status = int.Parse(await client.GetStringAsync("ui-api/setup/checkUser?clientUsername=ann@example.com"));
+        var status = int.Parse(await (await client.PostAsync("ui-api/setup/checkUser?clientUsername=ann@example.com", null)).Content.ReadAsStringAsync());
         Assert.Equal(ClientValidStatus.Locked, (ClientValidStatus)status);
 
         var self = new ManicTimeUser("admin", null, null, null, null, null, null) { UserId = admin.Id };

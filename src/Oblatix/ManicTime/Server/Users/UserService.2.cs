@@ -174,10 +174,10 @@ public partial class UserService
     });
     await DependencyInjectionContainer.WithDbAdminDataContextAsync(async dbContext => {
       dbContext.TeamLeave.RemoveRange(
-        dbContext.TeamLeave.Where(w => w.ReportUserGroupId == user.Id)); });
+        dbContext.TeamLeave.Where(w => dbContext.UserGroup.Any(g => g.Id == w.ReportUserGroupId && g.UserId == user.Id))); });
 
     await DependencyInjectionContainer.WithDbAdminDataContextAsync(async dbContext => {
-      dbContext.UserGroupProject.RemoveRange(dbContext.UserGroupProject.Where(w => w.ReportUserGroupId == user.Id)); });
+      dbContext.UserGroupProject.RemoveRange(dbContext.UserGroupProject.Where(w => dbContext.UserGroup.Any(g => g.Id == w.ReportUserGroupId && g.UserId == user.Id))); });
 
     await DependencyInjectionContainer.WithDbDataContextAsync(async dbContext => {
       dbContext.LeaveRequest
@@ -587,7 +587,7 @@ public partial class UserService
 
       await DependencyInjectionContainer.WithDbAdminDataContextAsync(async dbContext =>
       {
-        dbContext.UserGroupProject.RemoveRange(dbContext.UserGroupProject.Where(w => w.ReportUserGroupId == serverUser.Id));
+        dbContext.UserGroupProject.RemoveRange(dbContext.UserGroupProject.Where(w => dbContext.UserGroup.Any(g => g.Id == w.ReportUserGroupId && g.UserId == serverUser.Id)));
       });
 
       await DependencyInjectionContainer.WithDbDataContextAsync(async dbContext =>

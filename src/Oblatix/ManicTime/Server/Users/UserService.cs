@@ -256,12 +256,13 @@ public partial class UserService : IUserService
 
                 // SetDatePasswordWasChanged is not checked here, but it is only set together with
                 // PasswordHash. An empty value such as "" is non-null, so clearing a field still
-                // counts as a change and gets written.
+                // counts as a change and gets written; a cleared supervisor is null and counts
+                // through SupervisedBySet.
                 var anyChanges = new[]
                 {
                     changes.Username, changes.FullName, changes.EmailAddress,
                     changes.SupervisedBy, changes.PasswordHash
-                }.Any(e => e != null);
+                }.Any(e => e != null) || changes.SupervisedBySet;
                 if (anyChanges)
                 {
                     await _userDatabase.UpdateUserAsync(user.UserId, changes, cancellationToken);

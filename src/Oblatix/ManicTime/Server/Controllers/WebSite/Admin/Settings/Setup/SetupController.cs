@@ -47,11 +47,13 @@ public class SetupController : Controller
     }
 
     [Authorize]
-    [HttpGet]
+    [HttpPost]
     [Route("checkUser")]
-    public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword,
+    public async Task<object> CheckUser(string clientUsername, [FromForm] string clientPassword, bool updateClientPassword,
         CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         try
         {
             if (string.IsNullOrEmpty((clientUsername))) return ClientValidStatus.Invalid;
@@ -95,6 +97,8 @@ public class SetupController : Controller
     [Route("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         Response.ContentType = MediaTypes.ApplicationJson;
 
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
