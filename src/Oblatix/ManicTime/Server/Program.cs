@@ -50,7 +50,7 @@ public class Program
         containerBuilder.RegisterType<FileXmlRepository>().SingleInstance();
         containerBuilder.Register(c => new DbAdminDataContext(new DbContextOptionsBuilder()
                 .UseSqlite("Data Source=" + Path.Combine(c.Resolve<GlobalAppSettings>().DataDir, "server.db")).Options))
-            .AsSelf().As<DbDataContext>().As<IDbDataContext>().InstancePerLifetimeScope();
+            .AsSelf().As<DbDataContext>().InstancePerLifetimeScope();
         containerBuilder.RegisterType<LicenseCatalog>().SingleInstance();
         containerBuilder.RegisterType<LicenseResolver>().SingleInstance();
         containerBuilder.RegisterType<LicenseWriter>().SingleInstance();

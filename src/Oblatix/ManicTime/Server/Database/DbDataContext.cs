@@ -4,15 +4,10 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Database;
 
-public interface IDbDataContext
-{
-    DbSet<ServerUser> ServerUser { get; }
-}
-
 /// <summary>
 /// The server's database, one SQLite file under the data directory.
 /// </summary>
-public class DbDataContext : DbContext, IDbDataContext
+public class DbDataContext : DbContext
 {
     public DbDataContext(DbContextOptions options) : base(options)
     {

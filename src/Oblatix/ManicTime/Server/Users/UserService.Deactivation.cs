@@ -485,7 +485,7 @@ public partial class UserService
   async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
   {
     // Collects the user's custom work time settings first, so that TimelineShare rows whose Check
-    // equals a setting's Id can be removed before the settings are removed at 604.
+    // equals a setting's Id can be removed before the settings themselves.
     var entities = await DependencyInjectionContainer.WithDbDataContextAsync(async dbContext =>
       dbContext.CustomWorkTimeSetting.Where(s => s.UserId == userId));
     foreach (var entity in entities)
@@ -549,11 +549,11 @@ public partial class UserService
     {
       // FirstAsync throws for an unknown id, and that happens before the transaction or any
       // removal starts.
-      var currentServerUser = await ((IDbDataContext) dbContext).ServerUser.FirstAsync(user => user.Id == serverUser.Id, cancellationToken);
+      var currentServerUser = await dbContext.ServerUser.FirstAsync(user => user.Id == serverUser.Id, cancellationToken);
 
       // The transaction is begun on the outer context after the user has been loaded, so an
       // unknown id throws from FirstAsync before anything is opened or removed. It is committed
-      // only at 708; if any step between throws, the `await using` disposes it uncommitted and the
+      // only at the end; if any step between throws, the `await using` disposes it uncommitted and the
       // outer context's work is rolled back.
       await using var trans = await dbContext.Database.BeginTransactionAsync(cancellationToken);
       // The deactivation is recorded in history before any user data is removed.
@@ -562,14 +562,14 @@ public partial class UserService
         dbContext.Add(new NewHistoryRecord
         {
           Created = DateTime.UtcNow,
-          Source = $"User has been deactivated " + serverUser.UserName,
+          Source = "User has been deactivated " + serverUser.UserName,
           Type = "I",
           NewData = serverUser.UserName
         });
       });
       await DependencyInjectionContainer.WithDbDataContextAsync(async dbContext =>
       {
-        // Removals begin after the history record and inside the transaction opened at 649.
+        // Removals begin after the history record and inside the transaction opened above.
         dbContext.CurrentWorkspaceSection.RemoveRange(dbContext.CurrentWorkspaceSection.Where(w => w.UserId == serverUser.Id));
       });
 
@@ -597,7 +597,7 @@ public partial class UserService
       await DependencyInjectionContainer.WithDbDataContextAsync(async dbContext =>
       {
         // Permission rows that reference the user's timelines are removed before the timeline rows
-        // themselves at 690.
+        // themselves.
         dbContext.UserTimelinePermission.RemoveRange(dbContext.UserTimelinePermission.Where(w => w.UserId == serverUser.Id));
       });
       await DependencyInjectionContainer.WithDbDataContextAsync(async dbContext =>
@@ -622,13 +622,13 @@ public partial class UserService
         currentServerUser.PasswordChangedDate = DateTime.MinValue;
       });
 
-      // The pending changes are saved before the commit at 708. A failure here leaves the
+      // The pending changes are saved before the commit. A failure here leaves the
       // transaction uncommitted.
       await DependencyInjectionContainer.WithDbDataContextAsync(async dbContext => await dbContext.SaveChangesAsync());
 
       await trans.CommitAsync();
 
-      // The ServerUser that was passed in is returned, not the instance reloaded at 647.
+      // The ServerUser that was passed in is returned, not the instance loaded above.
       return serverUser;
     });
   }

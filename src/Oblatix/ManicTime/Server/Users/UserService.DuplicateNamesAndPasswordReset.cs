@@ -40,7 +40,6 @@ namespace Oblatix.ManicTime.Server.Users
                     // Each name builds on the account's own spelling, not the group key. Three
                     // non-keepers named "Bob" become "Bob_old", "Bob_old1" and "Bob_old2".
                     var newUsername = user.Username + "_old" + (suffix == 0 ? "" : suffix.ToString());
-                    var previousSuffix = suffix;
 
                     await _userDatabase
                         .SaveAsync(user.Update(newUsername, user.DisplayName, user.UserKey, null), cancellationToken)
@@ -49,7 +48,7 @@ namespace Oblatix.ManicTime.Server.Users
                     ApplicationLog.WriteInfo($"User with id {user.UserId} renamed " +
                         $"from {user.Username} to {newUsername}.");
 
-                    suffix = previousSuffix + 1;
+                    suffix++;
                 }
             }
         }
@@ -86,10 +85,10 @@ namespace Oblatix.ManicTime.Server.Users
             var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
             // Token and cookie secret arrive protected and are stored unprotected; the password is
             // stored only as a hash.
-            var sha1Token = SecretProtector.Unprotect(manicTimeUser.Token);
+            var token = SecretProtector.Unprotect(manicTimeUser.Token);
             var cookieSecret = SecretProtector.Unprotect(manicTimeUser.CookieSecret);
 
-            var updatedUser = user.ResetPassword(passwordHash, sha1Token, cookieSecret);
+            var updatedUser = user.ResetPassword(passwordHash, token, cookieSecret);
             return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
         }
 
@@ -115,10 +114,10 @@ namespace Oblatix.ManicTime.Server.Users
             }
 
             var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-            var sha1Token = SecretProtector.Unprotect(manicTimeUser.Token);
+            var token = SecretProtector.Unprotect(manicTimeUser.Token);
             var cookieSecret = SecretProtector.Unprotect(manicTimeUser.CookieSecret);
 
-            var updatedUser = user.ResetPasswordHard(passwordHash, sha1Token, cookieSecret);
+            var updatedUser = user.ResetPasswordHard(passwordHash, token, cookieSecret);
             return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
         }
     }

@@ -26,7 +26,7 @@ namespace Oblatix.ManicTime.Server.Users
             // Only the steps inside this block run under this user's context and User settings
             // scope; the team, work time, screenshot, settings and assignment steps below run
             // outside it.
-            using (var userContextScope = _userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, global::Oblatix.ManicTime.Shared.AppSettings.SettingsScopes.User(user.UserId))))
+            using (var userContextScope = _userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId))))
             {
                 await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
                 await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);

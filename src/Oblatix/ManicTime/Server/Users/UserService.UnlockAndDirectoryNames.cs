@@ -63,7 +63,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task UpdateNamesFromActiveDirectory(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
         {
-            using (Profiler.Task($"UserService.UpdateNamesFromActiveDirectory"))
+            using (Profiler.Task("UserService.UpdateNamesFromActiveDirectory"))
             {
                 foreach (var user in users)
                 {

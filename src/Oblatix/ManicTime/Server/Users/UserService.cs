@@ -290,8 +290,7 @@ public partial class UserService : IUserService
             .ToList();
         foreach (var duplicatedUserName in duplicateUserNames)
         {
-            var usersWithoutIWE = duplicatedUserName;
-            foreach (var user in usersWithoutIWE)
+            foreach (var user in duplicatedUserName)
             {
                 // Only AD-synced users whose directory username still equals the duplicated name
                 // get renamed. Other holders keep the name, so one copy can remain.

@@ -96,7 +96,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimeline
             {
                 await _timelineService.DeleteTimelineAsync(
                     sourceTimeline.TimelineKey,
-                    $"Merged into server tag timeline",
+                    "Merged into server tag timeline",
                     cancellationToken: cancellationToken).ConfigureAwait(false);
             }
         }

@@ -56,7 +56,7 @@ public class SetupController : Controller
 
         try
         {
-            if (string.IsNullOrEmpty((clientUsername))) return ClientValidStatus.Invalid;
+            if (string.IsNullOrEmpty(clientUsername)) return ClientValidStatus.Invalid;
 
             IGlobalAppSettingsSnapshot settings = _globalAppSettings.GetSnapshot();
 
@@ -111,7 +111,7 @@ public class SetupController : Controller
         }
 
         setupContent._override = "forbid";
-        var clientsettings=
+        var jsonSerializerSettings =
             new JsonSerializerSettings()
             {
                 Formatting = Formatting.Indented,
@@ -119,7 +119,7 @@ public class SetupController : Controller
                 ContractResolver = new CamelCasePropertyNamesContractResolver()
             };
 
-        return Json(setupContent, clientsettings);
+        return Json(setupContent, jsonSerializerSettings);
         
     }
     
